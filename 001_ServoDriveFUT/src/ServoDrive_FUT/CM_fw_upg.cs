@@ -1,6 +1,5 @@
 using Modbus;
 using Modbus.Device;
-using Modbus.Data;
 using System;
 using System.IO;
 using System.Runtime.Serialization.Json;
@@ -316,10 +315,10 @@ namespace ServoDrive_FUT
             //... inorder to use latest entry
             if (!CM_IsUpgradeBefore())
             {
-                upg_sts ret = CM_RootFsCopy();
-                if (ret != upg_sts.donwload_ok)
+                upg_sts copy_ret = CM_RootFsCopy();
+                if (copy_ret != upg_sts.donwload_ok)
                 {
-                    return ret;
+                    return copy_ret;
                 }
             }
             // An app_type with no mapping keeps sync, so the upload is followed only by a sync.

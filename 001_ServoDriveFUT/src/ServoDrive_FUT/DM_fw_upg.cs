@@ -1,6 +1,5 @@
 using Modbus;
 using Modbus.Device;
-using Modbus.Data;
 using System.Runtime.Serialization.Json;
 using System.Net.Sockets;
 using Constant;

@@ -90,7 +90,7 @@ namespace ServoDrive_FUT
         /// <summary>
         /// Returns the name used for an image sent to the device. An unlisted type gets "".
         /// </summary>
-        static string GetFwBinName(fw_upg_type_sw type)
+        internal static string GetFwBinName(fw_upg_type_sw type)
         {
             foreach (fw_type_bin_name w in type_name_tbl)
             {
@@ -420,7 +420,7 @@ namespace ServoDrive_FUT
         {
             // Login must succeed before the metadata files are removed. rm is sent without
             // checking whether the files exist.
-            if (Shell_cmd.Login() != Shell_cmd.result.exchange_ok)
+            if (Shell_cmd.Login() != Shell_cmd.ssh_error.connected)
             {
                 return false;
             }

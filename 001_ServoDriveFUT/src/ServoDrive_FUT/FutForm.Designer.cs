@@ -324,7 +324,7 @@ namespace ServoDrive_FUT
                             return upg_sts.connect_timeout;
                         }
                     }
-                    if (module == module_type.ctrl)
+                    if (module == module_type.control)
                     {
                         PkgModeFwUpgProgress.Invoke(upg_sts.begin_of_upgrade);
                         ret = CM_FWUpgrade(FWUpg.upgrading_item);
@@ -934,7 +934,7 @@ namespace ServoDrive_FUT
         }
         private void RefreshSelectUpgradeModules()
         {
-            Pkg.SetIsModuleNeedUpgrade(module_type.ctrl, chkUpgCM.Checked);
+            Pkg.SetIsModuleNeedUpgrade(module_type.control, chkUpgCM.Checked);
             Pkg.SetIsModuleNeedUpgrade(module_type.drive, chkUpgDM.Checked);
             Pkg.SetIsModuleNeedUpgrade(module_type.power, chkUpgPM.Checked);
         }

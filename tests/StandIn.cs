@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts a device stand-in of stubs/ on its own loopback address, and ends it.
+    /// </summary>
+    sealed class StandIn : IDisposable
+    {
+        public readonly string Ip;
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "standin_" + Guid.NewGuid().ToString("N"));
+        private readonly Process process;
+
+        public static string RepoRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "FirmwareUpdate.sln"))) { dir = Path.GetDirectoryName(dir); }
+            return dir;
+        }
+
+        public StandIn(string project, string ip, string options, params int[] ports)
+        {
+            Ip = ip;
+            string configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+            string dll = Path.Combine(RepoRoot(), "stubs", project, "bin", configuration, "net10.0", project + ".dll");
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --ip {ip} --root {Root} {options}") { UseShellExecute = false });
+            var deadline = DateTime.Now.AddSeconds(30);
+            while (!ports.All(Listening))
+            {
+                Assert.True(DateTime.Now < deadline, project + " stand-in did not start");
+                Thread.Sleep(200);
+            }
+        }
+
+        private bool Listening(int port)
+        {
+            try { using (var c = new TcpClient(Ip, port)) { return true; } }
+            catch (SocketException) { return false; }
+        }
+
+        public string DevicePath(string devicePath) => Path.Combine(Root, devicePath.TrimStart('/'));
+
+        public void Dispose()
+        {
+            // SIGTERM, so the stand-in ends its FTP server too.
+            Process.Start("kill", process.Id.ToString()).WaitForExit();
+            process.WaitForExit(10000);
+        }
+    }
+}
