@@ -157,7 +157,7 @@ namespace Tests
         [Fact]
         public void Package_Upgrade_Walks_Ordering_Table_Over_All_Modules()
         {
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "--dm 2", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", "--dm 2"))
             {
                 FutForm form = ConsoleForm(device, MakePackage());
                 Assert.Equal(upg_sts.donwload_ok, form.PKG_FWUpgrade());
@@ -175,13 +175,13 @@ namespace Tests
         [Fact]
         public void Package_Upgrade_Of_Ticked_Module_Only()
         {
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "--dm 1", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", "--dm 1"))
             {
                 FutForm form = ConsoleForm(device, MakePackage());
                 Pkg.SetIsModuleNeedUpgrade(module_type.control, false);
                 Pkg.SetIsModuleNeedUpgrade(module_type.drive, false);
                 Assert.Equal(upg_sts.donwload_ok, form.PKG_FWUpgrade());
-                Assert.Single(reports.Where(r => r == upg_sts.begin_of_upgrade));
+                Assert.Single(reports, r => r == upg_sts.begin_of_upgrade);
                 Assert.True(File.Exists(device.DevicePath("/home/data/firmware/mot_fw.bin")));
                 Assert.False(File.Exists(device.DevicePath("/home/data/firmware/dm_fpga_fw.bin")));
             }
@@ -190,7 +190,7 @@ namespace Tests
         [Fact]
         public void Individual_DM_Upgrade_Runs_Over_All_DMs_From_Highest_Then_Reads_Back()
         {
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "--dm 2", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", "--dm 2"))
             using (var form = DevWindow(device, MakeFile("dm.bin", "W3ENC dm mcu v2"), "btnDM_DSP"))
             {
                 Assert.Equal(upg_sts.donwload_ok, Call(form, "Indiv_FWUpgrade"));
@@ -220,7 +220,7 @@ namespace Tests
                     tar.WriteEntry(TarEntry.CreateEntryFromFile(Path.Combine(dir, name)), false);
                 }
             }
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", ""))
             {
                 using (var form = DevWindow(device, MakeFile("r5f.img", "r5f 1 1 v2"), "btnR5F3_App"))
                 {
@@ -241,7 +241,7 @@ namespace Tests
         [Fact]
         public void Failed_Upgrade_Report_Holds_Device_Error_And_Log_Is_Saved()
         {
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "--dm 1 --fail 0x2A", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", "--dm 1 --fail 0x2A"))
             {
                 FutForm form = ConsoleForm(device, MakePackage());
                 FWUpg.log_str_for_console = "";
@@ -261,7 +261,7 @@ namespace Tests
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServoDrive_FUT.exe");
             string package = MakePackage();
-            using (var device = new StandIn("ServoDrive", "127.0.0.2", "--dm 1", 502, 22, 21))
+            using (var device = StandIn.ServoDrive("127.0.0.2", "--dm 1"))
             {
                 var ok = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" {device.Ip} \"{package}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
                 string output = ok.StandardOutput.ReadToEnd() + ok.StandardError.ReadToEnd();

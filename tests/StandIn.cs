@@ -26,18 +26,31 @@ namespace Tests
             return dir;
         }
 
-        public StandIn(string project, string ip, string options, params int[] ports)
+        /// <summary>
+        /// Runs the command; {root} in the arguments is the stand-in's own folder.
+        /// </summary>
+        public StandIn(string ip, string fileName, string arguments, params int[] ports)
         {
             Ip = ip;
-            string configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            string dll = Path.Combine(RepoRoot(), "stubs", project, "bin", configuration, "net10.0", project + ".dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --ip {ip} --root {Root} {options}") { UseShellExecute = false });
+            process = Process.Start(new ProcessStartInfo(fileName, arguments.Replace("{root}", Root)) { UseShellExecute = false });
             var deadline = DateTime.Now.AddSeconds(30);
             while (!ports.All(Listening))
             {
-                Assert.True(DateTime.Now < deadline, project + " stand-in did not start");
+                Assert.True(DateTime.Now < deadline, fileName + " stand-in did not start");
                 Thread.Sleep(200);
             }
+        }
+
+        public static StandIn ServoDrive(string ip, string options)
+        {
+            string configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+            string dll = Path.Combine(RepoRoot(), "stubs", "ServoDrive", "bin", configuration, "net10.0", "ServoDrive.dll");
+            return new StandIn(ip, "dotnet", $"\"{dll}\" --ip {ip} --root {{root}} {options}", 502, 22, 21);
+        }
+
+        public static StandIn EthernetDrive(string ip, string options = "")
+        {
+            return new StandIn(ip, "bash", $"\"{Path.Combine(RepoRoot(), "stubs", "EthernetDrive", "ethernet_drive.sh")}\" {ip} {{root}} {options}", 21);
         }
 
         private bool Listening(int port)

@@ -77,7 +77,7 @@ namespace SOLRADEX_Firmware_Update_Tool
         /// len bytes, low byte first. The buffer needs room for len+2 bytes, and callers add 2 to
         /// TxLen themselves.
         /// </summary>
-        private void App_CRC(byte[] data, int len)
+        internal void App_CRC(byte[] data, int len)
         {
             UInt16 wCRC = 0xffff;
             for (int i = 0; i < len; i++)

@@ -302,13 +302,13 @@ namespace FtpUpdate
 
                 // The TFTP boot loader load needs the PC to be on the device's fixed subnet.
                 // Without this address the run fails before any transfer starts.
-                if (BootLoader.CheckLocalIP("192.168.1.10") == false)
+                if (BootLoader.CheckLocalIP(BootLoader.LocalIP) == false)
                 {
                     if (dispatcher != null && isShowMessageBox)
                     {
                         dispatcher.BeginInvoke(new Action(() =>
                         {
-                            MessageBox.Show("Please set the Local IP Address to 192.168.1.10");
+                            MessageBox.Show("Please set the Local IP Address to " + BootLoader.LocalIP);
                         }));
                     }
                     SetState(StateControl.FAILED);
@@ -385,10 +385,10 @@ namespace FtpUpdate
                     {
                         sw.Stop();
 
-                        // The address is fixed because after a TFTP boot loader load the device is
-                        // reached at this address, not at FTPConnect_Worker.hostName.
+                        // After a TFTP boot loader load the device is reached at its boot-mode
+                        // address, not at FTPConnect_Worker.hostName.
                         // StartFTPUploadProcess uses the same address in boot mode.
-                        CheckFtpProcess("192.168.1.4");
+                        CheckFtpProcess(GlobalVar.strDefaultHostName);
                     }
                 }
 
@@ -416,7 +416,7 @@ namespace FtpUpdate
                 FileManager.AMIC_SBL_OK = true;
 
             if (isBootMode)
-                RunFtpProcessStart("192.168.1.4", isBootMode);
+                RunFtpProcessStart(GlobalVar.strDefaultHostName, isBootMode);
             else
                 RunFtpProcessStart(FTPConnect_Worker.hostName, isBootMode);
 

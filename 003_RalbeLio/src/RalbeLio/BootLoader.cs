@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Tftp.Net;
 using System.Diagnostics;
 using System.Threading;
+using System.Configuration;
 
 namespace RalbeLio
 {
@@ -21,7 +22,7 @@ namespace RalbeLio
         /// The TFTP server binds to this address, so this machine must hold it. CheckLocalIP can
         /// confirm that before StartUpload.
         /// </summary>
-        public const string LocalIP = "192.168.1.10";
+        public static readonly string LocalIP = ConfigurationManager.AppSettings["BootLoaderLocalIP"];
 
         //TFTP Server
         private static string TFTP_ServerDirectory_ep3 = Directory.GetCurrentDirectory() + "\\TFTP\\TFTP_root\\forEp3\\";
@@ -197,7 +198,7 @@ namespace RalbeLio
 
                 var file = new FileInfo(path);
                 // Ensure that the requested file is within the serving directory (cannot fetch ..\..\..\windows\win.ini for instance)
-                if (!file.FullName.StartsWith(serverDirectory, StringComparison.InvariantCultureIgnoreCase))
+                if (!file.FullName.StartsWith(Path.GetFullPath(serverDirectory), StringComparison.InvariantCultureIgnoreCase))
                 {
                     CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
                 }

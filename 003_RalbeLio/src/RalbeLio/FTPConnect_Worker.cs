@@ -37,9 +37,9 @@ namespace RalbeLio
         public static bool Check_AMIC_FW_Exist()
         {
             string temp = string.Empty;
-            // The host here is a literal and does not follow the hostName field. On any listing
-            // failure temp is empty, so the result is false.
-            ListAMICDirectory("192.168.1.4", out temp);
+            // The host here is the boot-mode address and does not follow the hostName field. On
+            // any listing failure temp is empty, so the result is false.
+            ListAMICDirectory(GlobalVar.strDefaultHostName, out temp);
             return temp.Contains(AMICFileName_KeyWord);
         }
 
@@ -228,7 +228,7 @@ namespace RalbeLio
         {
             // File.ReadAllBytes runs outside UploadFile's try block, so a missing local SBL file
             // throws to the caller rather than returning false.
-            return UploadFile("192.168.1.4", "AMIC110",  AMIC_SBL_fileName, File.ReadAllBytes(AMIC_SBL_Directory + AMIC_SBL_fileName));
+            return UploadFile(GlobalVar.strDefaultHostName, "AMIC110",  AMIC_SBL_fileName, File.ReadAllBytes(AMIC_SBL_Directory + AMIC_SBL_fileName));
         }
 
         /// <summary>
@@ -300,6 +300,8 @@ namespace RalbeLio
             var fieldInfo = type.GetField("m_MethodInfo",
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.NonPublic);
+            // Mono's FtpWebRequest has no such field and no such limit.
+            if (fieldInfo == null) return;
             var fieldType = fieldInfo.FieldType;
             var fieldInfoKnownMethodInfo = fieldType.GetField(
                 "KnownMethodInfo", System.Reflection.BindingFlags.Static |

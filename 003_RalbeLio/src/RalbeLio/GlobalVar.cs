@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Windows.Forms;
 
 namespace RalbeLio
@@ -9,7 +10,7 @@ namespace RalbeLio
         /// <summary>
         /// Default connection details, kept as strings, including the port.
         /// </summary>
-        public const string strDefaultHostName = "192.168.1.4";
+        public static readonly string strDefaultHostName = ConfigurationManager.AppSettings["BootModeHostName"];
         public const string strPort = "21";
         public const string strUserName = "user";
         public const string strPassword = "password";
