@@ -40,13 +40,12 @@ namespace SOLRADEX_Firmware_Update_Tool
             this.ClientSize = new Size(700, 340);
             this.controller = new MainController(this);
 
+            // The controller raises its changes on this form's thread; they are shown by hand, as
+            // Mono's simple bindings do not follow INotifyPropertyChanged.
             this.cbPort.DataSource = this.controller.PortList;
-            this.cbPort.DataBindings.Add("SelectedItem", this.controller, "SelectedPort", true, DataSourceUpdateMode.OnPropertyChanged);
-            this.lbUnknownPort.DataBindings.Add("Visible", this.controller, "IsUnknownPort");
-            this.tbCheckSum.DataBindings.Add("Text", this.controller, "ImgCheckSum");
-            this.pbProgress.DataBindings.Add("Value", this.controller, "ProgressValue");
-            this.lbProgressItem.DataBindings.Add("Text", this.controller, "ProgressItemName");
-            this.tbDetail.DataBindings.Add("Text", this.controller, "DetailText");
+            this.cbPort.SelectionChangeCommitted += (s, e) => this.controller.SelectedPort = (Port)this.cbPort.SelectedItem;
+            this.controller.PropertyChanged += (s, e) => this.ShowController();
+            this.ShowController();
             this.cbOperation.DataSource = Enum.GetValues(typeof(Operations)).Cast<Operations>()
                 .Select(o => new { Value = o, Text = OperationText(o) }).ToList();
             this.cbOperation.DisplayMember = "Text";
@@ -60,7 +59,13 @@ namespace SOLRADEX_Firmware_Update_Tool
             FTPController ftpController = new FTPController(this);
             this.ethernetFrame = new EthernetFrame(ftpController) { Dock = DockStyle.Top };
             this.ethernetFrame.GuiControlFunc = this.EnableControls;
-            this.tbEthernetDetail.DataBindings.Add("Text", ftpController, "DetailText");
+            ftpController.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "DetailText" && !this.InvokeRequired)
+                {
+                    this.tbEthernetDetail.Text = ftpController.DetailText;
+                }
+            };
 
             TabPage dfuPage = new TabPage("USB / COM");
             TabPage ethernetPage = new TabPage("Ethernet");
@@ -74,6 +79,19 @@ namespace SOLRADEX_Firmware_Update_Tool
                 new Label { Text = "Checksum", Location = new Point(12, 79), AutoSize = true }, this.tbCheckSum, this.cbOperation, this.btnStart, this.btnResetUsb,
                 this.pbProgress, this.lbProgressItem, this.tbDetail,
             });
+        }
+
+        private void ShowController()
+        {
+            if (this.cbPort.SelectedItem != this.controller.SelectedPort)
+            {
+                this.cbPort.SelectedItem = this.controller.SelectedPort;
+            }
+            this.lbUnknownPort.Visible = this.controller.IsUnknownPort;
+            this.tbCheckSum.Text = this.controller.ImgCheckSum;
+            this.pbProgress.Value = this.controller.ProgressValue;
+            this.lbProgressItem.Text = this.controller.ProgressItemName;
+            this.tbDetail.Text = this.controller.DetailText;
         }
 
         public static string OperationText(Operations operation)
