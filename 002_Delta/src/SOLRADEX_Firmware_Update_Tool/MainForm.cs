@@ -19,25 +19,25 @@ namespace SOLRADEX_Firmware_Update_Tool
     public class MainForm : Form
     {
         private readonly MainController controller;
-        private readonly ComboBox cbPort = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Caption", Location = new Point(60, 12), Width = 420 };
+        private readonly ComboBox cbPort = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Caption", Location = new Point(80, 12), Width = 400 };
         private readonly Button btnRefresh = new Button { Text = "Refresh", Location = new Point(490, 10) };
         private readonly Label lbUnknownPort = new Label { Text = "Unknown port", ForeColor = Color.Red, Location = new Point(575, 15), AutoSize = true };
         private readonly Button btnOpen = new Button { Text = "Open", Location = new Point(490, 42) };
-        private readonly TextBox tbFile = new TextBox { ReadOnly = true, Location = new Point(60, 44), Width = 420 };
-        private readonly TextBox tbCheckSum = new TextBox { ReadOnly = true, Location = new Point(60, 76), Width = 120 };
+        private readonly TextBox tbFile = new TextBox { ReadOnly = true, Location = new Point(80, 44), Width = 400 };
+        private readonly TextBox tbCheckSum = new TextBox { ReadOnly = true, Location = new Point(80, 76), Width = 120 };
         private readonly ComboBox cbOperation = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(250, 76), Width = 120 };
         private readonly Button btnStart = new Button { Text = "Start", Location = new Point(490, 74), Enabled = false };
         private readonly Button btnResetUsb = new Button { Text = "Reset USB", Location = new Point(575, 74), Width = 90 };
-        private readonly ProgressBar pbProgress = new ProgressBar { Location = new Point(60, 108), Width = 420 };
+        private readonly ProgressBar pbProgress = new ProgressBar { Location = new Point(80, 108), Width = 400 };
         private readonly Label lbProgressItem = new Label { Location = new Point(490, 112), AutoSize = true };
-        private readonly TextBox tbDetail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Location = new Point(12, 140), Size = new Size(660, 150) };
+        private readonly TextBox tbDetail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Location = new Point(12, 140), Size = new Size(760, 250) };
         private readonly EthernetFrame ethernetFrame;
         private readonly TextBox tbEthernetDetail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
 
         public MainForm()
         {
             this.Text = Cons.PRG_TXT + " " + Cons.VER;
-            this.ClientSize = new Size(700, 340);
+            this.ClientSize = new Size(800, 440);
             this.controller = new MainController(this);
 
             // The controller raises its changes on this form's thread; they are shown by hand, as
