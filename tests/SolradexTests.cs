@@ -4,11 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
+using Delta.Communication.Connector;
 using Delta.Solradex.Dfu;
 using SOLRADEX_Firmware_Update_Tool;
 using Xunit;
@@ -146,6 +148,40 @@ namespace Tests
             Assert.Equal((ushort)1, Get<ushort>(v3, "cpu1SectorIndex"));
             Assert.Equal((ushort)4, Get<ushort>(v3, "cpu1SectorLength"));
             Assert.Equal(0xBFFFCu, Get<uint>(v3, "cpu1StampAddr"));
+        }
+
+        [DllImport("lmusbdll.dll")]
+        private static extern void FakeSetFault(int fault);
+
+        [Fact]
+        public void Flash_And_Verify_Over_The_USB_Link_Send_Frames_Blocks_And_Check_Crc()
+        {
+            // The USB DLL is Windows-only: the test builds its double where Mono looks for it.
+            string lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "liblmusbdll.so");
+            var gcc = Process.Start(new ProcessStartInfo("gcc", $"-shared -fPIC -o \"{lib}\" \"{Path.Combine(StandIn.RepoRoot(), "tests", "FakeUsbDevice", "lmusbdll.c")}\"") { UseShellExecute = false });
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+            var v3 = new UpgraderV3();
+            v3.LoadImgFile(MakeImg("d.v33", "V3", "Version=\"2.0\" FpgaZoneSize=\"0x20000\"", "<CPU1 " + Sectors + ">" + Cpu1Text + "</CPU1><FPGA0>$A0000,\n01 80 F0 0F\n</FPGA0>"));
+            v3.Comm.Connector = new UsbConnector(0x1CBE, 0x00FF, Guid.Empty, "A3_BULK", "");
+            v3.Comm.Open();
+            try
+            {
+                v3.StartUpgrade(false);
+                Assert.Contains(">> Exit", v3.DetailText);
+                Assert.Contains("## cmd > Cpu1\r\n## cmd > Program_Erase\r\n## cmd > Program_Write\r\n## cmd > Program_Stamp\r\n## cmd > Program_Exit\r\n", v3.DetailText);
+                Assert.True(v3.StartVerify());
+                FakeSetFault(1);
+                Assert.False(v3.StartVerify());
+                Assert.Equal("CRC error in Dfu1.", Assert.Throws<DfuException>(() => v3.StartUpgrade(false)).Message);
+                FakeSetFault(2);
+                Assert.Equal("The device did not acknowledge the data at 0.", Assert.Throws<DfuException>(() => v3.StartUpgrade(false)).Message);
+            }
+            finally
+            {
+                FakeSetFault(0);
+                v3.Comm.Close();
+            }
         }
 
         [Fact]
