@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
@@ -153,6 +154,16 @@ namespace Tests
         [DllImport("lmusbdll.dll")]
         private static extern void FakeSetFault(int fault);
 
+        /// <summary>
+        /// Mono binds a native call when it compiles the caller, so the call waits in a method of
+        /// its own until the library is built.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SetFault(int fault)
+        {
+            FakeSetFault(fault);
+        }
+
         [Fact]
         public void Flash_And_Verify_Over_The_USB_Link_Send_Frames_Blocks_And_Check_Crc()
         {
@@ -171,15 +182,15 @@ namespace Tests
                 Assert.Contains(">> Exit", v3.DetailText);
                 Assert.Contains("## cmd > Cpu1\r\n## cmd > Program_Erase\r\n## cmd > Program_Write\r\n## cmd > Program_Stamp\r\n## cmd > Program_Exit\r\n", v3.DetailText);
                 Assert.True(v3.StartVerify());
-                FakeSetFault(1);
+                SetFault(1);
                 Assert.False(v3.StartVerify());
                 Assert.Equal("CRC error in Dfu1.", Assert.Throws<DfuException>(() => v3.StartUpgrade(false)).Message);
-                FakeSetFault(2);
+                SetFault(2);
                 Assert.Equal("The device did not acknowledge the data at 0.", Assert.Throws<DfuException>(() => v3.StartUpgrade(false)).Message);
             }
             finally
             {
-                FakeSetFault(0);
+                SetFault(0);
                 v3.Comm.Close();
             }
         }
