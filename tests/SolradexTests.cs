@@ -182,6 +182,7 @@ namespace Tests
                 Assert.Contains(">> Exit", v3.DetailText);
                 Assert.Contains("## cmd > Cpu1\r\n## cmd > Program_Erase\r\n## cmd > Program_Write\r\n## cmd > Program_Stamp\r\n## cmd > Program_Exit\r\n", v3.DetailText);
                 Assert.True(v3.StartVerify());
+                Assert.DoesNotContain(">> Exit", v3.DetailText);
                 SetFault(1);
                 Assert.False(v3.StartVerify());
                 Assert.Equal("CRC error in Dfu1.", Assert.Throws<DfuException>(() => v3.StartUpgrade(false)).Message);

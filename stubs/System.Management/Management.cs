@@ -1,8 +1,8 @@
 // Stand-in for Windows WMI (System.Management), which Mono does not implement: answers the
 // Win32_SerialPort and Win32_PnPEntity queries the SOLRADEX tool makes from the serial ports and
 // USB devices this machine shows under /sys, named as Windows names them (COMn,
-// USB\VID_xxxx&PID_xxxx\...). Device methods (Disable, Enable) change nothing here, and no bus
-// reported description is known.
+// USB\VID_xxxx&PID_xxxx\...). A USB device's Disable and Enable write 0 and 1 to its sysfs
+// `authorized` file, as a reset on Linux does; no bus reported description is known.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -69,6 +69,11 @@ namespace System.Management
             if (methodName == "GetDeviceProperties" && args != null && args.Length > 1)
             {
                 args[1] = new ManagementBaseObject[0];
+            }
+            string usbFolder = (string)this["UsbFolder"];
+            if (usbFolder != null && (methodName == "Disable" || methodName == "Enable"))
+            {
+                File.WriteAllText(Path.Combine(usbFolder, "authorized"), methodName == "Enable" ? "1" : "0");
             }
             return 0u;
         }
@@ -139,29 +144,37 @@ namespace System.Management
             return new ManagementObjectCollection(rows.Select(r => new ManagementObject(r)).ToList());
         }
 
-        private static Dictionary<string, object> Device(string id, string caption, string pnpId, string pnpClass)
+        private static Dictionary<string, object> Device(string id, string caption, string pnpId, string pnpClass, string usbFolder)
         {
             return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 { "DeviceId", id }, { "Caption", caption }, { "Name", caption }, { "PNPDeviceId", pnpId },
-                { "PNPClass", pnpClass }, { "ConfigManagerErrorCode", 0u },
+                { "PNPClass", pnpClass }, { "ConfigManagerErrorCode", 0u }, { "UsbFolder", usbFolder },
             };
         }
 
         /// <summary>
-        /// The USB vendor and product of the device at a sysfs path, from it or a parent.
+        /// The folder of the USB device at a sysfs path: it or a parent.
         /// </summary>
-        private static string UsbId(string sysPath)
+        private static string UsbFolder(string sysPath)
         {
             for (string dir = sysPath; !string.IsNullOrEmpty(dir) && dir != "/sys"; dir = Path.GetDirectoryName(dir))
             {
                 if (File.Exists(Path.Combine(dir, "idVendor")))
                 {
-                    return string.Format("USB\\VID_{0}&PID_{1}\\{2}", File.ReadAllText(Path.Combine(dir, "idVendor")).Trim().ToUpper(),
-                        File.ReadAllText(Path.Combine(dir, "idProduct")).Trim().ToUpper(), Path.GetFileName(dir));
+                    return dir;
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The USB vendor and product of the device in a USB folder.
+        /// </summary>
+        private static string UsbId(string dir)
+        {
+            return dir == null ? null : string.Format("USB\\VID_{0}&PID_{1}\\{2}", File.ReadAllText(Path.Combine(dir, "idVendor")).Trim().ToUpper(),
+                File.ReadAllText(Path.Combine(dir, "idProduct")).Trim().ToUpper(), Path.GetFileName(dir));
         }
 
         private static string RealPath(string path)
@@ -180,8 +193,9 @@ namespace System.Management
             {
                 if (!Directory.Exists(Path.Combine(tty, "device"))) { continue; }
                 string name = "COM" + (++n);
-                string pnpId = UsbId(RealPath(Path.Combine(tty, "device"))) ?? "ACPI\\PNP0501\\" + Path.GetFileName(tty).ToUpper();
-                yield return Device(name, string.Format("Communications Port ({0})", name), pnpId, "Ports");
+                string usbFolder = UsbFolder(RealPath(Path.Combine(tty, "device")));
+                string pnpId = UsbId(usbFolder) ?? "ACPI\\PNP0501\\" + Path.GetFileName(tty).ToUpper();
+                yield return Device(name, string.Format("Communications Port ({0})", name), pnpId, "Ports", usbFolder);
             }
         }
 
@@ -192,7 +206,7 @@ namespace System.Management
             {
                 string product = Path.Combine(dev, "product");
                 string id = UsbId(dev);
-                yield return Device(id, File.Exists(product) ? File.ReadAllText(product).Trim() : id, id, "USB");
+                yield return Device(id, File.Exists(product) ? File.ReadAllText(product).Trim() : id, id, "USB", dev);
             }
         }
 

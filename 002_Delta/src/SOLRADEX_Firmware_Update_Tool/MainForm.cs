@@ -39,6 +39,8 @@ namespace SOLRADEX_Firmware_Update_Tool
             this.Text = Cons.PRG_TXT + " " + Cons.VER;
             this.ClientSize = new Size(800, 440);
             this.controller = new MainController(this);
+            this.controller.open_flag = true;
+            this.controller.RefreshPortList();
 
             // The controller raises its changes on this form's thread; they are shown by hand, as
             // Mono's simple bindings do not follow INotifyPropertyChanged.
@@ -135,6 +137,7 @@ namespace SOLRADEX_Firmware_Update_Tool
             catch (Exception ex) when (ex is DfuException || ex is IOException || ex is XmlException || ex is CryptographicException)
             {
                 this.btnStart.Enabled = false;
+                this.controller.ImgCheckSum = "";
                 MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }

@@ -30,7 +30,8 @@ namespace SOLRADEX_Firmware_Update_Tool
                 Application.Run(new MainForm());
                 return 0;
             }
-            if (args.Length < 4)
+            if (args.Length < 4 || !Enum.GetValues(typeof(Operations)).Cast<Operations>()
+                .Any(o => string.Equals(args[2], MainForm.OperationText(o), StringComparison.OrdinalIgnoreCase)))
             {
                 Console.Error.WriteLine("usage: SOLRADEX_Firmware_Update_Tool.exe IMAGE PORT Flash|Verify OUTPUT_FILE");
                 return 2;

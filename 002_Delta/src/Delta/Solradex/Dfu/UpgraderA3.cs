@@ -399,6 +399,7 @@ namespace Delta.Solradex.Dfu
     /// </summary>
     public override void StartUpgrade(object o = null)
     {
+      DetailText = "";
       Stopwatch sw = Stopwatch.StartNew();
       if (o is bool && (bool)o)
       {
@@ -440,6 +441,7 @@ namespace Delta.Solradex.Dfu
     /// </summary>
     public override bool StartVerify()
     {
+      DetailText = "";
       CheckDeviceId();
       List<KeyValuePair<DfuCmd, byte[]>> images = new List<KeyValuePair<DfuCmd, byte[]>>
       {
