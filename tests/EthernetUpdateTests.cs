@@ -166,7 +166,8 @@ namespace Tests
                 zip.AddFile(Path.Combine(work, "fpga.bin"), "FPGA");
                 zip.Save();
             }
-            Assert.Single(FileCompress.DecomposeFile_EP3(partial));
+            Assert.Empty(FileCompress.DecomposeFile_EP3(partial));
+            Assert.Equal("DSP file not exist.", GlobalVar.errMsg);
         }
 
         [Fact]

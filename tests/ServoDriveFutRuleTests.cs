@@ -122,6 +122,10 @@ namespace Tests
                 Assert.Equal(Shell_cmd.ssh_error.connected, Shell_cmd.Login());
                 Shell_cmd.Cmd_Send(Scripts.steps.create_fw_dir);
                 Assert.True(Modbus_tcp.Modbus_Connect());
+                // A file type the drive does not support ends the upload request.
+                var refused = System.Threading.Tasks.Task.Run(() => File_Intf.DoFileExchange(FWUpg.browse_file, fw_upg_type_sw.a53_app, false, 255));
+                Assert.True(refused.Wait(5000));
+                Assert.Equal(File_Intf.result.file_exchange_fail, refused.Result);
                 // mot_fw.bin is missing: the transfer stops and the device gets no upload_ok.
                 Assert.Equal(File_Intf.result.file_exchange_fail, File_Intf.DoFileExchange(FWUpg.browse_file, fw_upg_type_sw.Ctrl_FPGA, false, 255));
                 Thread.Sleep(1500);

@@ -202,6 +202,13 @@ namespace Tests
                 FWUpg.is_dev_upload = true;
                 Assert.Equal(upg_sts.upload_ok, Call(form, "Indiv_FWUpgrade"));
                 Assert.Equal("W3ENC dm mcu v2", File.ReadAllText(FWUpg.fw_rd_bin_path + "dm_mcu_fw_rd.bin"));
+
+                // A DM id typed over the list is refused as a module that does not exist.
+                FWUpg.is_dev_upload = false;
+                Get<CheckBox>(form, "chk_seq_mode").Checked = false;
+                Get<ComboBox>(form, "dm_id_comboBox").Text = "";
+                Call(form, "SysVariableInit");
+                Assert.Equal(upg_sts.invalid_module, Call(form, "Indiv_FWUpgrade"));
             }
         }
 
@@ -229,12 +236,35 @@ namespace Tests
                     // The first upgrade copied the running root file system to /home/data.
                     Assert.True(File.Exists(device.DevicePath("/home/data/firmware/W3_LinuxBoot")));
                 }
+                using (var form = DevWindow(device, MakeFile("a53", "linux app v2"), "btnA53_App"))
+                {
+                    Assert.Equal(upg_sts.donwload_ok, Call(form, "Indiv_FWUpgrade"));
+                    Assert.Equal("linux app v2", File.ReadAllText(device.DevicePath("/home/data/firmware/MultiDrive_Linux")));
+                    System.Threading.Thread.Sleep(500);
+                    Assert.Single(device.Output, line => line.StartsWith("ssh> cp /media/ram/MultiDrive_Linux "));
+
+                    // A boot script update whose shell command cannot run is a failure.
+                    Shell_cmd.Logout();
+                    Assert.Equal(upg_sts.ssh_timeout, Call(new CM_fw_upg(), "CM_UpgradeBootSh"));
+                }
                 using (var form = DevWindow(device, patch, "btnOS_Patch"))
                 {
                     Assert.Equal(upg_sts.os_upgrade_ok, Call(form, "Indiv_FWUpgrade"));
                     Assert.Equal("rootfs.bin", File.ReadAllText(device.DevicePath("/boot/part5.img")));
                     Assert.Equal("run.sh", File.ReadAllText(device.DevicePath("/home/data/run.sh")));
                 }
+            }
+        }
+
+        [Fact]
+        public void Upgrade_Work_That_Throws_Is_Reported_As_Failure_And_Controls_Come_Back()
+        {
+            using (var form = new FutForm())
+            {
+                FWUpg.is_console_mode = true;
+                Call(form, "bw_RunWorkerCompleted", form, new RunWorkerCompletedEventArgs(null, new IOException("disk gone"), false));
+                Assert.Equal("Upgrade Fail", Get<Label>(form, "labelStatus").Text);
+                Assert.True(Get<Button>(form, "btnDownload").Enabled);
             }
         }
 

@@ -122,6 +122,10 @@ namespace Tests
             Assert.Equal(0u, h3.LoadImgFile(MakeImg("d.h36", "H3", "Version=\"2.0\" FpgaZoneSize=\"0x20000\"", "<CPU1_28388 " + Sectors + ">" + Cpu1Text + "</CPU1_28388>" + fpga, out md5)) - md5);
             Assert.Equal(new byte[] { 0x80, 0x01, 0x0F }, Get<List<byte[]>>(h3, "fpgaFromImgList")[0]);
             Assert.Equal(DeviceId, Get<short>(h3, "imgDeviceId"));
+            h3.LoadImgFile(MakeImg("d.h36", "H3", "Version=\"2.0\" FpgaZoneSize=\"0x20000\" DfuModel_2838x=\"H3_E_28388D\"", "<CPU1_28388 " + Sectors + ">" + Cpu1Text + "</CPU1_28388>"));
+            Assert.Equal(1, Get<int>(h3, "multiDSPType"));
+            h3.LoadImgFile(MakeImg("d.h36", "H3", "Version=\"2.0\" FpgaZoneSize=\"0x20000\" DfuModel_2838x=\"H3_E_28377D\"", "<CPU1_28388 " + Sectors + ">" + Cpu1Text + "</CPU1_28388>"));
+            Assert.Equal(0, Get<int>(h3, "multiDSPType"));
 
             var a3 = new UpgraderA3();
             a3.LoadImgFile(MakeImg("d.a36", "A3", "Version=\"1.0\" Model=\"A3\"", "<CPU1 " + Sectors + ">" + Cpu1Text + "</CPU1>"));
@@ -194,6 +198,21 @@ namespace Tests
                 SetFault(0);
                 v3.Comm.Close();
             }
+
+            // An H3 drive that is not a 2838x gets its FPGA images too.
+            var h3 = new UpgraderH3();
+            h3.LoadImgFile(MakeImg("d.h36", "H3", "Version=\"2.0\" FpgaZoneSize=\"0x20000\"", "<CPU1_28388 " + Sectors + ">" + Cpu1Text + "</CPU1_28388><FPGA0>$A0000,\n01 80 F0 0F\n</FPGA0>"));
+            h3.Comm.Connector = new UsbConnector(0x1CBE, 0x00FF, Guid.Empty, "A3_BULK", "");
+            h3.Comm.Open();
+            try
+            {
+                h3.ProgramFpga(0xBFFF4);
+                Assert.Contains("## cmd > Fpga\r\n## cmd > Program_Erase\r\n## cmd > Program_Write\r\n", h3.DetailText);
+            }
+            finally
+            {
+                h3.Comm.Close();
+            }
         }
 
         [Fact]
@@ -203,11 +222,15 @@ namespace Tests
             SectorParser.Parse("0x80000 - 0x8FFFF", out sectors);
             Assert.Equal(0, SectorParser.Index);
             Assert.Equal(5, SectorParser.Length);
+            // A start inside a sector, or above the last sector start, counts from its own sector.
             SectorParser.Parse("0x83000-0x83FFF, 0xA0000 - 0xA7FFF", out sectors);
             Assert.Equal(2, sectors.Count);
-            Assert.Equal(2, SectorParser.Index);
-            Assert.Equal(6, SectorParser.Length);
+            Assert.Equal(1, SectorParser.Index);
+            Assert.Equal(7, SectorParser.Length);
             Assert.Equal(0xA7FFFu, sectors[1].EndAddress);
+            SectorParser.Parse("0xBFFFC - 0xBFFFC", out sectors);
+            Assert.Equal(13, SectorParser.Index);
+            Assert.Equal(1, SectorParser.Length);
             SectorParser.Parse("none", out sectors);
             Assert.Empty(sectors);
             Assert.Equal(unchecked((ushort)(0 - 14 + 1)), SectorParser.Length);
@@ -255,6 +278,8 @@ namespace Tests
                 .Invoke(controller, new object[] { dfu.Comm, new DfuConnectorEventArgs(DfuConnectorType.Comport, new Stopwatch()) }));
             Assert.Equal("COM port enumeration fail.", e.InnerException.Message);
             Assert.Contains("comm.Close", dfu.DetailText);
+            // The USB boot device is listed again after the failed search.
+            Assert.False(controller.UpdatePortList_flag);
         }
 
         [Fact]

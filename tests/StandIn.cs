@@ -17,6 +17,10 @@ namespace Tests
     {
         public readonly string Ip;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "standin_" + Guid.NewGuid().ToString("N"));
+        /// <summary>
+        /// What the stand-in printed, a line each: the servo drive prints each shell command it ran.
+        /// </summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Output = new System.Collections.Concurrent.ConcurrentQueue<string>();
         private readonly Process process;
 
         public static string RepoRoot()
@@ -32,7 +36,9 @@ namespace Tests
         public StandIn(string ip, string fileName, string arguments, params int[] ports)
         {
             Ip = ip;
-            process = Process.Start(new ProcessStartInfo(fileName, arguments.Replace("{root}", Root)) { UseShellExecute = false });
+            process = Process.Start(new ProcessStartInfo(fileName, arguments.Replace("{root}", Root)) { UseShellExecute = false, RedirectStandardOutput = true });
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) { Output.Enqueue(e.Data); } };
+            process.BeginOutputReadLine();
             var deadline = DateTime.Now.AddSeconds(30);
             while (!ports.All(Listening))
             {

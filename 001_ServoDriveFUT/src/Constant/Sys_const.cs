@@ -24,7 +24,7 @@ namespace Constant {
         //as per package.bin constant
         public const int kMaxPkgItemNum =   20;
         //string constant
-        public const string kIpAddrRegExPattern =   "^((?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))*$";
+        public const string kIpAddrRegExPattern =   "^((?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))$";
         // integer array constant
         public static readonly int[] kSupportPkgVer = {
                 1,

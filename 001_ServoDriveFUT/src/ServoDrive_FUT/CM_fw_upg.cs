@@ -293,7 +293,10 @@ namespace ServoDrive_FUT
                 FWUpg.PushErrorToList(e);
                 return upg_sts.ftp_timeout;
             }
-            Shell_cmd.Cmd_Send(Scripts.steps.update_boot_sh);
+            if (Shell_cmd.Cmd_Send(Scripts.steps.update_boot_sh) != Shell_cmd.ssh_error.success)
+            {
+                return upg_sts.ssh_timeout;
+            }
             Utility.PushHostFileToList(path);
             Utility.PushDevFileToList(FWUpg.root_fs_ftp_path + ftp_info.file_name);
             System.Threading.Thread.Sleep(200);
@@ -342,7 +345,8 @@ namespace ServoDrive_FUT
             }
             else if (app_type == fw_upg_type_sw.a53_app) 
             {
-                step = Scripts.steps.update_a53_app;
+                // The A53 script runs right after the upload below, so only a sync follows it.
+                step = Scripts.steps.sync;
             }
 
             //mid state - inital ftp_ctrl/underlying tcp client

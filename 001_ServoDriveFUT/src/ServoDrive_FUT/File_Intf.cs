@@ -280,12 +280,16 @@ namespace ServoDrive_FUT
             cp2002_work_buf.dword = 0;
             cp2002_work_buf.file_status = (byte)file_sts_code.no_file_present;
 
-            // This loop has no timeout. It ends only when the drive reports can_be_upload, or when
-            // a read throws, which returns comm_error.
+            // This loop has no timeout. It ends when the drive reports can_be_upload, when it
+            // refuses the file (not_support or cannot_be_upload), or when a read throws, which
+            // returns comm_error.
             do
             {
                 try { Modbus_tcp.Modbus_ReadParaMeter(kCtrlModuleStation, kCP2002Addr, ref cp2002_work_buf.dword); }
                 catch (Exception) { return result.comm_error; }
+
+                if (cp2002_work_buf.file_status == (byte)file_sts_code.not_support ||
+                    cp2002_work_buf.file_status == (byte)file_sts_code.cannot_be_upload) { return result.file_exchange_fail; }
 
                 Thread.Sleep(100);
             } while (cp2002_work_buf.file_status != (byte)file_sts_code.can_be_upload);
@@ -371,15 +375,15 @@ namespace ServoDrive_FUT
 
         public static result DownloadFile(fw_upg_type_sw type)
         {
-            // download_ok is written below whatever this returns. The transfer result is passed
-            // back to the caller only afterwards.
+            // download_ok, or download_fail when the transfer failed, is written below. The
+            // transfer result is passed back to the caller only afterwards.
             result result = DownloadBinFile(type);
            
             file_exchange_intf r29_work_buf = new file_exchange_intf();
 
             r29_work_buf.dword = 0;
             r29_work_buf.file_type = (byte)type;
-            r29_work_buf.sw_cmd = (byte)file_op_code.download_ok;
+            r29_work_buf.sw_cmd = (byte)(result == result.file_exchange_ok ? file_op_code.download_ok : file_op_code.download_fail);
 
             // This write is not wrapped in a try block. A Modbus exception reaches the caller, and
             // the transfer result is lost.

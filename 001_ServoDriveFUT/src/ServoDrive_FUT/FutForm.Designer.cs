@@ -138,7 +138,10 @@ namespace ServoDrive_FUT
             FWUpg.DevErrCodeInit();
             FWUpg.sub_node = -1;
             FWUpg.ClearUpgHistory();
-            dm_id = Convert.ToUInt16(dm_id_comboBox.Text);
+            if (!UInt16.TryParse(dm_id_comboBox.Text, out dm_id))
+            {
+                dm_id = UInt16.MaxValue; /* Not a DM id: refused as an invalid module */
+            }
         }
         private OpenFileDialog openFileDialog = new OpenFileDialog();
 
@@ -573,7 +576,7 @@ namespace ServoDrive_FUT
             FWUpg.is_dev_upload = false;
             Utility.DevFileListInit();
             Utility.HostFileListInit();
-            FWUpg.isIpOk = Regex.IsMatch(textBoxIP.Text, @"^((?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))*$");
+            FWUpg.isIpOk = Regex.IsMatch(textBoxIP.Text, @"^((?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))$");
             SysVariableInit();/*初始化全域變數*/
             if( FWUpg.is_pkg_mode && Pkg.IsPkgCrcChanged())
             {
@@ -678,13 +681,15 @@ namespace ServoDrive_FUT
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Result == null)
+            if (e.Error != null)
+                FWUpg.PushErrorToList(e.Error);/* Reported below as a failed exchange */
+            else if (e.Result == null)
                 return;
 
             Utility.RemoveDevFiles();
             Utility.RemoveHostFiles();
             upg_sts result;
-            result = (upg_sts)e.Result;
+            result = e.Error != null ? upg_sts.exchange_fail : (upg_sts)e.Result;
             string err_t;
             err_t = PrintSysErrReport(result);
 

@@ -545,6 +545,14 @@ namespace SOLRADEX_Firmware_Update_Tool
             {
                 this.ShowErrorMessageBox(ex);
             }
+            finally
+            {
+                try
+                {
+                    this.dfu.Comm.Close();
+                }
+                catch { }
+            }
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1806:RegexDefaultTimeoutRequired", MessageId = "System.Text.RegularExpressions.Regex.#ctor(System.String,System.Text.RegularExpressions.RegexOptions)")]
@@ -648,8 +656,9 @@ namespace SOLRADEX_Firmware_Update_Tool
                 // Tells the DSP variant apart by the bus-reported description of the Stellaris DFU
                 // entity: 1 when it reads "TMS320F2838x USB Boot Loader", otherwise 0. If no such
                 // entity is found, DriveDSPType keeps its previous value.
-                var usbDevicesQuery = new ManagementObjectSearcher(null, @"SELECT * FROM Win32_PnPEntity");
-                foreach (ManagementObject device in usbDevicesQuery.Get().OfType<ManagementObject>())
+                using (var usbDevicesQuery = new ManagementObjectSearcher(null, @"SELECT * FROM Win32_PnPEntity"))
+                using (ManagementObjectCollection usbDevices = usbDevicesQuery.Get())
+                foreach (ManagementObject device in usbDevices.OfType<ManagementObject>())
                 {
                     string name = device["Name"] as string;
                     if (name != null && name.ToString() == @"Stellaris Device Firmware Upgrade")
@@ -876,7 +885,16 @@ namespace SOLRADEX_Firmware_Update_Tool
                         {
                             Thread.Sleep(500);
                             this.UpdatePortList_flag = true;
-                            tmpPort = this.UpdatePortList(ref tmpPortList);
+                            try
+                            {
+                                tmpPort = this.UpdatePortList(ref tmpPortList);
+                            }
+                            finally
+                            {
+                                // Cleared after each search, so a cancelled or failed reconnect
+                                // leaves later port lists whole.
+                                this.UpdatePortList_flag = false;
+                            }
                             count++;
                         }
 
@@ -936,7 +954,6 @@ namespace SOLRADEX_Firmware_Update_Tool
                                     }));
                                     
                                     count = 0;  //if reconfirm and will re-open port
-                                    tmpPort = null;
                                 }
                                 else
                                 {

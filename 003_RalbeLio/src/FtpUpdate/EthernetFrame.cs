@@ -31,7 +31,7 @@ namespace FtpUpdate
             }
         }
 
-        public string FileName = Path.GetFileName(Application.ExecutablePath);
+        public string FileName = Application.ExecutablePath;
 
         public EthernetFrame()
         {
@@ -55,9 +55,10 @@ namespace FtpUpdate
         private void btnFtpOpen_Click(object sender, EventArgs e)
         {
             OpenFileDialog openFileDialog1 = new OpenFileDialog();
-            // The "folder" setting holds the full path of the last chosen file. If that file no
-            // longer exists, the dialog starts in the user's Documents folder.
-            openFileDialog1.InitialDirectory = File.Exists(GetConfigurationValue("folder")) ? GetConfigurationValue("folder") : defaultImportPath;
+            // The "folder" setting holds the full path of the last chosen file, and the dialog
+            // starts in its folder. If that file no longer exists, it starts in the user's
+            // Documents folder.
+            openFileDialog1.InitialDirectory = File.Exists(GetConfigurationValue("folder")) ? Path.GetDirectoryName(GetConfigurationValue("folder")) : defaultImportPath;
             openFileDialog1.Filter = "Binary file|*.bin|EP img files (*.ep3)|*.ep3";
             openFileDialog1.FilterIndex = 1;
             if (openFileDialog1.ShowDialog() == DialogResult.OK)

@@ -169,8 +169,8 @@ namespace FtpUpdate
                 {
                     Thread.Sleep(500);
                     // GetBurnFileItem(Type_All) is dereferenced without a null check. If no
-                    // combined image was loaded, the exception is caught below and only its
-                    // message is logged, leaving the state as FTP_UPLOAD.
+                    // combined image was loaded, the exception is caught below, logged, and the
+                    // run ends FAILED.
                     var finish = FTPConnect_Worker.UploadFile(hostName,
                             "ALL",
                             FileManager.GetBurnFileItem(FileType.Type_All).FileName,
@@ -258,6 +258,7 @@ namespace FtpUpdate
             catch (Exception ex)
             {
                 ShowMessage(ex.Message);
+                SetState(StateControl.FAILED);
             }
         }
 
@@ -322,14 +323,13 @@ namespace FtpUpdate
                     return;
                 }
 
+                // Set before the monitor, so the upload it starts after the boot loader load uses
+                // the forced order. StartUploadProcess clears it for the next run.
+                isForceUpdate = true;
                 // This blocks for up to 30 seconds. When the transfer finishes, it calls back into
                 // CheckFtpProcess while the state is still UPDATE_BOOT_LOADER, so the whole FTP
                 // upload runs inside this call.
                 MonitorTftpProgress();
-                // This is set only after MonitorTftpProgress returns, so the upload started from
-                // inside the monitor still runs with the value from before. A later call to
-                // RunFtpProcessStart on this instance sees true.
-                isForceUpdate = true;
             }
             else if (IsFTP_OK == false && currentState == StateControl.UPDATE_BOOT_LOADER)
             {
@@ -355,9 +355,8 @@ namespace FtpUpdate
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            // Polls once per second. On timeout the loop ends whether or not the transfer
-            // finished. A transfer that finishes exactly at the timeout is treated as success,
-            // with no FAILED state.
+            // Polls once per second. On timeout the loop ends: an unfinished transfer fails the
+            // run, and one that finished exactly at the timeout goes on as a finished one does.
             while (sw.IsRunning)
             {
                 if (sw.ElapsedMilliseconds > 30000L)
@@ -378,6 +377,10 @@ namespace FtpUpdate
                         BootLoader.Release();
                         SetState(StateControl.FAILED);
                     }
+                    else
+                    {
+                        CheckFtpProcess(GlobalVar.strDefaultHostName);
+                    }
                 }
                 else
                 {
@@ -397,6 +400,7 @@ namespace FtpUpdate
         }
         public void StartUploadProcess()
         {
+            isForceUpdate = false;
             SetState(StateControl.CHECK_BOOT_LOADER);
             CheckFtpProcess(FTPConnect_Worker.hostName);
         }

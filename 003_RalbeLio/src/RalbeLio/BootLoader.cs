@@ -136,6 +136,7 @@ namespace RalbeLio
                         GlobalVar.ShowMessage("Close DHCP");
                         DHCP_process.Kill();
                     }
+                    if (DHCP_process != null) { DHCP_process.Dispose(); DHCP_process = null; }
                     return true;
                 }
               
@@ -155,7 +156,9 @@ namespace RalbeLio
             try
             {
                 // IPAddress.Parse throws if LocalIP is malformed, and binding fails if the address
-                // is not on this machine. Either way it returns false.
+                // is not on this machine. Either way it returns false. A server left from an
+                // earlier start is disposed first, so its port is free again.
+                if (tftp_server != null) tftp_server.Dispose();
                 tftp_server = new TftpServer(IPAddress.Parse(LocalIP));
                 tftp_server.OnReadRequest += new TftpServerEventHandler(server_OnReadRequest);
                 tftp_server.Start();
@@ -216,6 +219,7 @@ namespace RalbeLio
             catch (Exception ex)
             {
                 GlobalVar.ShowMessage("server_OnReadRequest failed: " + ex.Message);
+                CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
             }
         }
 

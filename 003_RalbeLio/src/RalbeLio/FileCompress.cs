@@ -96,15 +96,16 @@ namespace RalbeLio
                         }
                     }
                 }
-                // If any part is missing, the exception is swallowed. The list then comes back
-                // holding whatever was found, not empty. Callers that only test Count == 0 accept
-                // a partial archive.
+                // If any part is missing, the list comes back empty and GlobalVar.errMsg names
+                // the part, so callers that test Count == 0 refuse a partial archive.
                 if (_FPGAFileName == string.Empty) throw new Exception("FPGA file not exist.");
                 if (_DSPFileName == string.Empty) throw new Exception("DSP file not exist.");
                 if (_AMICFileName == string.Empty) throw new Exception("AMIC file not exist.");
             }
             catch (Exception ex)
             {
+                GlobalVar.errMsg = ex.Message;
+                items.Clear();
             }
             return items;
         }

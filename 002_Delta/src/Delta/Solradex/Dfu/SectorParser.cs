@@ -49,14 +49,15 @@ namespace Delta.Solradex.Dfu
         {
           StartEndSector ses = new StartEndSector();
           ses.StartAddress = uint.Parse(m.Value, NumberStyles.HexNumber);
-          // Scans downward so the last hit is the lowest sector starting at or above the address.
-          // Example: start 0x83000 gives index 2 (0x84000). With no hit, the previous range's
-          // index stays.
+          // Scans downward and stops at the first sector starting at or below the address, the
+          // sector that holds it. Example: start 0x83000 gives index 1 (0x82000). With no hit,
+          // the previous range's index stays.
           for (int i = (ushort)(SectorParser.SectorMap.Length - 1); i >= 0; i--)
           {
-            if (SectorParser.SectorMap[i] >= ses.StartAddress)
+            if (SectorParser.SectorMap[i] <= ses.StartAddress)
             {
               parsedStartIndex = (ushort)i;
+              break;
             }
           }
 

@@ -39,6 +39,7 @@ namespace Delta.Solradex.Dfu
             if (Path.GetExtension(filePath).ToUpper() == ".H36" && imgFile.FirstChild.Attributes["Version"].Value == "2.0")
             {
                 imgSeries = "H3";
+                multiDSPType = 0;
                 try
                 {
                     if (imgFile.FirstChild.Attributes["DfuModel_2838x"].Value == "H3_E_28388D" || imgFile.FirstChild.Attributes["DfuModel_2838x"].Value == "H3D_E_28388D")
@@ -220,7 +221,7 @@ namespace Delta.Solradex.Dfu
             }
             else
             {
-                count = start * 2;
+                count = fpgaWithCommEncryptedList.Count;
             }
             #endregion
 
